@@ -364,6 +364,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     UpdateTextObjects(newEnd, textEntryPrice, textStopPrice, textTpPrice, inverted);
 
                     // Update drawing objects state using the new values
+                    isBuySetup = inverted;
                     slState.StartTime = newStart;
                     slState.EndTime = newEnd;
                     slState.StartPrice = topPrice;
