@@ -47,7 +47,7 @@ namespace NinjaTrader.NinjaScript
         public ChartControl ChartControl { get; set; }
         public Series<DateTime> Time { get; }
         public Series<double> Close { get; }
-        public int CurrentBar { get; private set; } = -1;
+        public int CurrentBar => BarsArray[0].Count - 1;
         public Bars[] BarsArray { get; } = { new Bars() };
         public DrawObjectCollection DrawObjects { get; } = new DrawObjectCollection();
 
@@ -68,7 +68,6 @@ namespace NinjaTrader.NinjaScript
             Time.Add(time);
             Close.Add(close);
             BarsArray[0].Count++;
-            CurrentBar++;
             OnBarUpdate();
         }
 
