@@ -282,22 +282,22 @@ namespace NinjaTrader.NinjaScript.Indicators
                     DateTime newStart = slMoved ? slStart : tpStart;
                     DateTime newEnd = slMoved ? slEnd : tpEnd;
 
-                    // Determine inversion state from current positions (SL and TP rectangles are placed on either sides of entry bar).
-                    bool isCurrentlyInverted = tpState.EndPrice > slState.EndPrice;
-                    bool inverted;
+                    // Determine the setup direction from current positions (SL and TP rectangles are placed on either sides of entry bar).
+                    bool isCurrentlyBuy = tpState.EndPrice > slState.EndPrice;
+                    bool isBuy;
 
-                    // If a rectangle is flipped, toggle the inversion state; otherwise keep it.
+                    // If a rectangle is flipped, toggle the setup direction; otherwise keep it.
                     if (slFlipped)
                     {
-                        inverted = !isCurrentlyInverted; // If flipping one rectangle, invert relative to current
+                        isBuy = !isCurrentlyBuy; // If flipping one rectangle, invert relative to current
                     }
                     else if (tpFlipped)
                     {
-                        inverted = !isCurrentlyInverted; // If flipping one rectangle, invert relative to current
+                        isBuy = !isCurrentlyBuy; // If flipping one rectangle, invert relative to current
                     }
                     else
                     {
-                        inverted = isCurrentlyInverted; // Both rectangles are just moved, use current inversion state
+                        isBuy = isCurrentlyBuy; // Both rectangles are just moved, use current direction
                     }
 
                     // Calculate new V boundaries
@@ -309,15 +309,15 @@ namespace NinjaTrader.NinjaScript.Indicators
                         double baseTop = Math.Max(startPrice, slPrice);
                         double baseBot = Math.Min(startPrice, slPrice);
 
-                        if (inverted)
+                        if (isBuy)
                         {
-                            // Inverted mode
+                            // Buy setup: TP above
                             tpBot = baseTop + TickSize;
                             tpTop = tpBot + tpDistance;
                         }
                         else
                         {
-                            // Normal mode
+                            // Sell setup: TP below
                             tpTop = baseBot - TickSize;
                             tpBot = tpTop - tpDistance;
                         }
@@ -330,15 +330,15 @@ namespace NinjaTrader.NinjaScript.Indicators
                         double baseTop = Math.Max(tpPrice, tpEndPrice);
                         double baseBot = Math.Min(tpPrice, tpEndPrice);
 
-                        if (inverted)
+                        if (isBuy)
                         {
-                            // Inverted mode
+                            // Buy setup: SL below
                             topPrice = baseBot - TickSize;
                             botPrice = topPrice - slDistance;
                         }
                         else
                         {
-                            // Normal mode
+                            // Sell setup: SL above
                             botPrice = baseTop + TickSize;
                             topPrice = botPrice + slDistance;
                         }
@@ -358,13 +358,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                     Draw.Rectangle(this, TP_RECT_ID, false, newStart, tpTop, newEnd, tpBot, TakeProfitColor, TakeProfitColor, 20);
 
                     // Update text objects
-                    double textEntryPrice = inverted ? topPrice : botPrice;
-                    double textStopPrice = inverted ? botPrice : topPrice;
-                    double textTpPrice = inverted ? tpTop : tpBot;
-                    UpdateTextObjects(newEnd, textEntryPrice, textStopPrice, textTpPrice, inverted);
+                    double textEntryPrice = isBuy ? topPrice : botPrice;
+                    double textStopPrice = isBuy ? botPrice : topPrice;
+                    double textTpPrice = isBuy ? tpTop : tpBot;
+                    UpdateTextObjects(newEnd, textEntryPrice, textStopPrice, textTpPrice, isBuy);
 
                     // Update drawing objects state using the new values
-                    isBuySetup = inverted;
+                    isBuySetup = isBuy;
                     slState.StartTime = newStart;
                     slState.EndTime = newEnd;
                     slState.StartPrice = topPrice;
