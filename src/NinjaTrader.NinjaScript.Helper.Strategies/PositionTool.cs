@@ -245,16 +245,15 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 // Get current coordinates
                 DateTime slTime0 = slRect.StartAnchor.Time, slTime1 = slRect.EndAnchor.Time;
-                double slPrice0 = slRect.StartAnchor.Price, slPrice1 = slRect.EndAnchor.Price;
+                double startPrice = slRect.StartAnchor.Price, slPrice = slRect.EndAnchor.Price;
                 DateTime tpTime0 = tpRect.StartAnchor.Time, tpTime1 = tpRect.EndAnchor.Time;
-                double tpPrice0 = tpRect.StartAnchor.Price, tpPrice1 = tpRect.EndAnchor.Price;
+                double tpPrice = tpRect.StartAnchor.Price, tpEndPrice = tpRect.EndAnchor.Price;
 
                 // Normalize dates
                 DateTime slStart = slTime0 < slTime1 ? slTime0 : slTime1;
                 DateTime slEnd = slTime0 < slTime1 ? slTime1 : slTime0;
                 DateTime tpStart = tpTime0 < tpTime1 ? tpTime0 : tpTime1;
                 DateTime tpEnd = tpTime0 < tpTime1 ? tpTime1 : tpTime0;
-                double startPrice = slPrice0, slPrice = slPrice1, tpPrice = tpPrice0, tpEndPrice = tpPrice1;
 
                 // Check if any rectangle was moved/resized
                 bool slMoved = slStart != slState.StartTime ||
