@@ -500,9 +500,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                     double contracts = FixedContracts > 0 ? FixedContracts :
                         CalculateContractsFromRisk(AccountSize, RiskPercent, stopDistance);
 
-                    double slPointValue = Instrument.MasterInstrument.PointValue;
-                    double lossAmount = contracts * stopDistance * slPointValue;
-                    double tpValue = contracts * Math.Abs(startPrice - tpPrice) * slPointValue;
+                    double pointValue = Instrument.MasterInstrument.PointValue;
+                    double lossAmount = contracts * stopDistance * pointValue;
+                    double tpValue = contracts * Math.Abs(startPrice - tpPrice) * pointValue;
                     double slPercentLoss = (lossAmount / AccountSize) * 100;
                     double tpPercentGain = (tpValue / AccountSize) * 100;
 
