@@ -451,7 +451,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 new NumberSubstitution(),
                 TextFormattingMode.Display);
 
-            return formattedText.Width * 1.3333333333333333 * 2.5; // both ninja and wpf are relative to 96 dpi, but ninja is relative to 72 dpi actually, thus we need the multiplier
+            return formattedText.Width * (96.0 / 72.0) * 2.5; // both ninja and wpf are relative to 96 dpi, but ninja is relative to 72 dpi actually, thus we need the multiplier
         }
 
         private void CreateDrawObjects()
